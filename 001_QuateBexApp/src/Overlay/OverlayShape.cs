@@ -9,7 +9,7 @@ namespace QuateBex.App.Overlay
     /// </summary>
     internal abstract record OverlayShape(string LabelChipText)
     {
-        public abstract (double ScreenX, double ScreenY) AnchorScreenPoint { get; }
-        public abstract (double ScreenX, double ScreenY, double ScreenW, double ScreenH) ScreenBounds { get; }
+        public abstract (double X, double Y) AnchorScreenPoint { get; }
+        public abstract (double Left, double Top, double Right, double Bottom) ScreenBounds { get; }
     }
 }

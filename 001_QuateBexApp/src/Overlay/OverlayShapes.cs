@@ -103,4 +103,4 @@ internal sealed record OverlayDragShape(
 internal sealed record OverlayFrame(
     IReadOnlyList<OverlayShape> Shapes,
     int HoldDurationMs,
-    bool PersistIntoNextFrame);
+    bool Persist);
