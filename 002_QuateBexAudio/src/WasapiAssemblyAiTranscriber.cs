@@ -21,8 +21,8 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
     private readonly ITurnClient turnClient;
     private readonly object transcribeTokenCacheLock = new();
 
-    private const string AssemblyAiWebsocketUrlPrefix =
-        "wss://streaming.assemblyai.com/v3/ws?" +
+    private static readonly string AssemblyAiWebsocketUrlPrefix =
+        (Environment.GetEnvironmentVariable("QUATEBEX_STT_URL") ?? "wss://streaming.assemblyai.com/v3/ws") + "?" +
         "sample_rate=16000&encoding=pcm_s16le&format_turns=true&speech_model=u3-rt-pro" +
         "&token=";
 

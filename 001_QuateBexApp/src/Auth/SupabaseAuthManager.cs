@@ -33,7 +33,7 @@ namespace QuateBex.App.Auth;
 /// </summary>
 public sealed class SupabaseAuthManager : IAuthManager
 {
-    private const string SupabaseUrl = "https://database.example";
+    private static string SupabaseUrl => Environment.GetEnvironmentVariable("QUATEBEX_SUPABASE_URL") ?? "https://database.example";
     private const string SupabasePublishableKey = "YOUR_SUPABASE_PUBLISHABLE_KEY";
     // URL-encoded (%3A%2F%2F) because PKCE init fails when redirect_to arrives un-encoded.
     private const string EncodedRedirectUrl = "quatebex%3A%2F%2Fauth%2Fcallback";
