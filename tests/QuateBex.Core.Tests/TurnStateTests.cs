@@ -61,7 +61,10 @@ public class TurnStateTests
         Assert.False(headers.ContainsKey("X-QuateBex-Trace-Id"));
 
         clock.Now += SessionIdentity.IdleRotationInterval + TimeSpan.FromSeconds(1);
-        Assert.NotEqual(sessionId, identity.CurrentSessionId);
+        string rotatedSessionId = identity.CurrentSessionId;
+        Assert.NotEqual(sessionId, rotatedSessionId);
+        // The new session has no activity yet: reading it again keeps it.
+        Assert.Equal(rotatedSessionId, identity.CurrentSessionId);
         Assert.False(identity.CorrelationHeaders().ContainsKey("X-QuateBex-Turn-Id"));
     }
 

@@ -95,6 +95,8 @@ public sealed class SessionIdentity
             _sessionId = Guid.NewGuid().ToString("D").ToLowerInvariant();
             // Clearing the turn keeps an old turn ID from being sent with the new session.
             _currentTurnId = null;
+            // The new session has no activity yet, so reading it again keeps it.
+            _lastPaidInteractionAt = DateTimeOffset.MinValue;
         }
     }
 }

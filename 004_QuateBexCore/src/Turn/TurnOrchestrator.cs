@@ -212,7 +212,11 @@ public sealed partial class TurnOrchestrator
         }
 
         await SwallowFailuresAsync(cueRenderTask);
-        StatusChanged?.Invoke("idle");
+        cancellationToken.ThrowIfCancellationRequested();
+        if (Interlocked.Read(ref _latestTurnToken) == thisTurnToken)
+        {
+            StatusChanged?.Invoke("idle");
+        }
 
         TurnRequest BuildTurnRequest(bool forceWebGrounding)
         {

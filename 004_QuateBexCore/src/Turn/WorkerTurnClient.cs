@@ -49,7 +49,7 @@ public sealed class WorkerTurnClient : ITurnClient
 
             return JsonSerializer.Deserialize(responseBody, QuateBexJsonContext.Default.TurnResponse);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             LastTurnFailure = new TurnFailure(HttpStatusCode: null, WorkerErrorCode: null, Detail: null, WasCancelled: true);
 
@@ -57,7 +57,7 @@ public sealed class WorkerTurnClient : ITurnClient
         }
         catch (Exception caught)
         {
-            // connection refused / DNS / TLS: the transport fault's message is kept for the offline line
+            // connection refused / DNS / TLS / HTTP client timeout: the transport fault's message is kept for the offline line
             LastTurnFailure = new TurnFailure(HttpStatusCode: null, WorkerErrorCode: null, Detail: caught.Message, WasCancelled: false);
 
             return null;
