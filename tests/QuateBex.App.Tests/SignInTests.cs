@@ -31,6 +31,11 @@ public class SignInTests
         var turnClient = new WorkerTurnClient(standIn.HttpClient, standIn.BaseUri, new SessionIdentity("install-test", "1.0.0"), authManager);
         Assert.NotNull(await turnClient.IntermediateSayAsync(new IntermediateSayRequest { UserMessage = "hello" }, CancellationToken.None));
 
+        // A refresh that can't reach the auth server keeps the session for a later try.
+        await (await StandIn.StartAsync()).DisposeAsync();
+        Assert.Null(await authManager.GetValidAccessTokenAsync(CancellationToken.None));
+        Assert.True(authManager.IsSignedIn);
+
         // A refresh the auth server refuses ends the session.
         await using StandIn otherServer = await StandIn.StartAsync();
         Assert.Null(await authManager.GetValidAccessTokenAsync(CancellationToken.None));

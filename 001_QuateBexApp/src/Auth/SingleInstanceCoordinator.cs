@@ -7,6 +7,7 @@
  * releases the mutex so the next launch can become first.
  */
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Threading;
@@ -29,10 +30,11 @@ public sealed class SingleInstanceCoordinator : IDisposable
 {
     /// <summary>
     /// Every launched copy must use these same two names, because the mutex and the pipe are the
-    /// only way the copies find each other.
+    /// only way the copies find each other. The mutex is local to the logon session, so the pipe,
+    /// whose names are machine-wide, carries the session's number as well.
     /// </summary>
     private const string SingleInstanceMutexName = "QuateBex.Windows.SingleInstance";
-    private const string CallbackPipeName = "QuateBex.Windows.Callback";
+    private static readonly string CallbackPipeName = "QuateBex.Windows.Callback." + Process.GetCurrentProcess().SessionId;
 
     private readonly Mutex _singleInstanceMutex;
     private readonly bool _isFirstInstance;
@@ -63,10 +65,12 @@ public sealed class SingleInstanceCoordinator : IDisposable
     {
         try
         {
+            // CurrentUserOnly refuses a pipe that another account created under this name.
             using var client = new NamedPipeClientStream(
                 ".",
                 CallbackPipeName,
-                PipeDirection.Out);
+                PipeDirection.Out,
+                PipeOptions.CurrentUserOnly);
             // Blocks for up to 3000 ms. If no server is waiting, for example because the first
             // instance is still handling another client, this throws and the catch below logs it.
             client.Connect(timeout: 3000);
@@ -107,7 +111,9 @@ public sealed class SingleInstanceCoordinator : IDisposable
                     var pipeServer = new NamedPipeServerStream(
                         CallbackPipeName,
                         PipeDirection.In,
-                        maxNumberOfServerInstances: 1);
+                        maxNumberOfServerInstances: 1,
+                        PipeTransmissionMode.Byte,
+                        PipeOptions.CurrentUserOnly);
                     try
                     {
                         // Cancellation from Dispose surfaces here as OperationCanceledException,

@@ -62,6 +62,10 @@ public sealed class SupabaseAuthManager : IAuthManager
     /// overwrites it, so only the newest browser flow's callback can succeed.
     /// </summary>
     private string? _pendingPkceVerifier;
+    /// <summary>
+    /// Bumped by SignOut, so an exchange or refresh that was under way then stores no session.
+    /// </summary>
+    private int _signOutCount;
 
     public SupabaseAuthManager(HttpClient httpClient, DpapiTokenStore tokenStore)
     {
@@ -145,8 +149,9 @@ public sealed class SupabaseAuthManager : IAuthManager
             };
             var requestBodyJson = JsonSerializer.Serialize(requestBodyObject);
 
+            var signOutCount = Volatile.Read(ref _signOutCount);
             var session = await RequestSessionAsync("pkce", requestBodyJson, cancellationToken);
-            if (session is null)
+            if (session is null || signOutCount != Volatile.Read(ref _signOutCount))
             {
                 // On failure the verifier stays pending and the stored session is left unchanged.
                 return false;
@@ -196,6 +201,7 @@ public sealed class SupabaseAuthManager : IAuthManager
 
     public void SignOut()
     {
+        Interlocked.Increment(ref _signOutCount);
         _currentSession = null;
         _tokenStore.Clear();
         Logger.Log("SupabaseAuthManager: signed out");
@@ -229,14 +235,24 @@ public sealed class SupabaseAuthManager : IAuthManager
             };
             var requestBodyJson = JsonSerializer.Serialize(requestBodyObject);
 
+            var signOutCount = Volatile.Read(ref _signOutCount);
             var refreshedSession = await RequestSessionAsync("refresh_token", requestBodyJson, cancellationToken);
+            if (signOutCount != Volatile.Read(ref _signOutCount))
+            {
+                return null;
+            }
+
             if (refreshedSession is null)
             {
-                // RequestSessionAsync returns null for a rejected token and also for network or
-                // parse errors, so any of these ends the session both in memory and on disk.
+                // RequestSessionAsync returns null for a rejected token and also for parse errors,
+                // so either ends the session both in memory and on disk. A network error throws to
+                // the catch below instead, which keeps the session.
                 Logger.Log("SupabaseAuthManager: token refresh failed; clearing session");
                 _currentSession = null;
                 _tokenStore.Clear();
+                // Listeners stop showing the user as signed in. A handler that asks for a token
+                // finds no session and returns before this lock.
+                AuthStateChanged?.Invoke();
                 return null;
             }
 
@@ -314,6 +330,12 @@ public sealed class SupabaseAuthManager : IAuthManager
         {
             // Cancellation is rethrown rather than logged as a failure; RefreshSessionAsync
             // catches it, while CompleteSignInFromCallbackAsync lets it reach its caller.
+            throw;
+        }
+        catch (HttpRequestException) when (grantType == "refresh_token")
+        {
+            // An unreachable server is not a rejected token: RefreshSessionAsync keeps the
+            // session for a later try.
             throw;
         }
         catch (Exception ex)
