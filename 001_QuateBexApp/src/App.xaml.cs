@@ -140,6 +140,8 @@ public partial class App : Application
         catch (Exception ex)
         {
             Logger.LogException("App.ToggleDictation", ex);
+            _dictating = false;
+            _panel!.SetStatus("error:" + ex.GetType().Name);
         }
     }
 

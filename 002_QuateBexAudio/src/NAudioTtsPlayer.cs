@@ -100,6 +100,9 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
                         chunkPlaybackStopped.TrySetResult(true);
                     };
                     chunkOutput.Init(chunkMp3Reader);
+                    // A chunk still playing from a superseded call stops here, before tracking
+                    // moves to this one, so the two never overlap.
+                    activeWasapiOut?.Stop();
                     activeWasapiOut = chunkOutput;
                     chunkOutput.Play();
                     chunkPlaybackStarted = true;

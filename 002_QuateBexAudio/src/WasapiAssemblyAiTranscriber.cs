@@ -73,7 +73,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
         {
             string? transcribeToken = await GetReusableTranscribeTokenAsync(cancellationToken).ConfigureAwait(false);
             if (string.IsNullOrEmpty(transcribeToken))
-                return;
+                throw new InvalidOperationException("No transcribe token from the worker.");
 
             streamingSession.WebSocket = new ClientWebSocket();
             Uri websocketUri = new(
@@ -127,10 +127,11 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
         }
         catch (Exception _)
         {
-            // Any failure while starting leaves no active session behind.
+            // Any failure while starting leaves no active session behind and reaches the caller.
             streamingSession.PumpCancellation.Cancel();
             TearDownSessionResources(streamingSession);
             activeStreamingSession = null;
+            throw;
         }
     }
 
@@ -261,6 +262,26 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
         catch (Exception _)
         {
             // Nothing useful to recover mid-dictation; FinishAsync still returns whatever committed so far.
+        }
+
+        // A partly filled frame holds the tail of the speech, so it is sent before the pump ends.
+        ClientWebSocket? closingWebSocket = streamingSession.WebSocket;
+        if (outgoingFrameFilledBytes > 0 && closingWebSocket?.State == WebSocketState.Open)
+        {
+            try
+            {
+                await closingWebSocket
+                    .SendAsync(
+                        new ArraySegment<byte>(outgoingFrame, 0, outgoingFrameFilledBytes),
+                        WebSocketMessageType.Binary,
+                        endOfMessage: true,
+                        CancellationToken.None)
+                    .ConfigureAwait(false);
+            }
+            catch (Exception _)
+            {
+                // FinishAsync still returns whatever committed so far.
+            }
         }
     }
 
