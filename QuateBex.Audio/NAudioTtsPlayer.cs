@@ -57,7 +57,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
             {
                 mp3Bytes = await download.ConfigureAwait(false);
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 // A chunk whose download fails is skipped so the rest of the response
                 // is still heard.
@@ -107,7 +107,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
                     chunkOutput.Play();
                     chunkPlaybackStarted = true;
                 }
-                catch (Exception _)
+                catch (Exception)
                 {
                     // We don't know everything that can throw here (WasapiOut with no
                     // endpoint, a corrupt MP3 chunk, etc.); skipping one chunk beats
@@ -151,7 +151,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
             {
                 activeWasapiOut?.Stop();
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 // Nothing sensible to do here; leaving the user unable to interrupt
                 // playback would be a much larger problem.
@@ -174,7 +174,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
         {
             chunkOutput?.Dispose();
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Nothing to do beyond letting the next trip through PlayChunksAsync start
             // fresh; a leaked device handle here is undesirable but not fatal.
@@ -184,7 +184,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
         {
             chunkMp3Reader?.Dispose();
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Same reasoning as the chunkOutput disposal above.
         }
@@ -193,7 +193,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
         {
             chunkMp3Stream?.Dispose();
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Same reasoning as the chunkOutput disposal above.
         }

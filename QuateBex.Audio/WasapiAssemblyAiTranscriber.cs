@@ -125,7 +125,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
 
             activeStreamingSession = streamingSession;
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Any failure while starting leaves no active session behind and reaches the caller.
             streamingSession.PumpCancellation.Cancel();
@@ -148,7 +148,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
             {
                 streamingSession.MicrophoneCapture?.StopRecording();
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 // Continue toward terminate / drain so existing partial or committed text still ships.
             }
@@ -186,7 +186,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
                             CancellationToken.None)
                         .ConfigureAwait(false);
                 }
-                catch (Exception _)
+                catch (Exception)
                 {
                     // Continue toward the drain wait; ComposeCombinedTranscript below still
                     // returns whatever was already committed.
@@ -205,7 +205,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
             // An incomplete drain is not fatal —
             // ComposeCombinedTranscript below returns whatever committed text already arrived.
         }
-        catch (Exception _)
+        catch (Exception)
         {
         }
         finally
@@ -255,11 +255,11 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
                 }
             }
         }
-        catch (OperationCanceledException _)
+        catch (OperationCanceledException)
         {
             // Normal shutdown path.
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Nothing useful to recover mid-dictation; FinishAsync still returns whatever committed so far.
         }
@@ -278,7 +278,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
                         CancellationToken.None)
                     .ConfigureAwait(false);
             }
-            catch (Exception _)
+            catch (Exception)
             {
                 // FinishAsync still returns whatever committed so far.
             }
@@ -325,7 +325,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
                 }
             }
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Nothing useful to recover mid-dictation; FinishAsync still returns whatever committed so far.
         }
@@ -375,7 +375,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
                 // Nothing to recover at the transport level; FinishAsync still falls back to whatever transcript we already committed.
             }
         }
-        catch (JsonException _)
+        catch (JsonException)
         {
             // Malformed message from the server; ignore and keep listening rather than abandoning the dictation mid-stream.
         }
@@ -396,7 +396,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
         {
             freshToken = await turnClient.FetchTranscribeTokenAsync(cancellationToken).ConfigureAwait(false);
         }
-        catch (Exception _)
+        catch (Exception)
         {
             return null;
         }
@@ -426,7 +426,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
         {
             previousSession.MicrophoneCapture?.StopRecording();
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // The session is being replaced either way.
         }
@@ -443,7 +443,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
         {
             streamingSession.MicrophoneCapture?.Dispose();
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Finishing a close is never fatal.
         }
@@ -453,7 +453,7 @@ public sealed class WasapiAssemblyAiTranscriber : IVoiceTranscriber
             streamingSession.WebSocket?.Abort();
             streamingSession.WebSocket?.Dispose();
         }
-        catch (Exception _)
+        catch (Exception)
         {
             // Finishing a close is never fatal.
         }
