@@ -31,8 +31,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
         {
             lock (naudioStateLock)
             {
-                WasapiOut? active = activeWasapiOut;
-                return active is not null && active.PlaybackState == PlaybackState.Playing;
+                return activeWasapiOut is not null && activeWasapiOut.PlaybackState == PlaybackState.Playing;
             }
         }
     }
@@ -95,7 +94,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
 
                     // Any stop cause -- end of the chunk, Stop, or a device fault --
                     // completes chunkPlaybackStopped so the loop never waits on it forever.
-                    chunkOutput.PlaybackStopped += (_, stoppedEventArguments) =>
+                    chunkOutput.PlaybackStopped += (_, _) =>
                     {
                         chunkPlaybackStopped.TrySetResult(true);
                     };
@@ -128,10 +127,6 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
                         activeWasapiOut = null;
                     DisposeChunkResources(chunkOutput, chunkMp3Reader, chunkMp3Stream);
                 }
-
-                chunkMp3Stream = null;
-                chunkMp3Reader = null;
-                chunkOutput = null;
             }
         }
     }
