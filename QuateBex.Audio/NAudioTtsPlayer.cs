@@ -37,7 +37,7 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
     }
 
     public async Task PlayChunksAsync(
-        IReadOnlyList<Task<byte[]>> chunkDownloads,
+        IReadOnlyList<Task<byte[]?>> chunkDownloads,
         long playbackGeneration,
         CancellationToken cancellationToken)
     {
@@ -49,9 +49,9 @@ public sealed class NAudioTtsPlayer : ITtsPlayer
         // Record this call's generation as the current one.
         Interlocked.Exchange(ref currentPlaybackGeneration, playbackGeneration);
 
-        foreach (Task<byte[]> download in chunkDownloads)
+        foreach (Task<byte[]?> download in chunkDownloads)
         {
-            byte[] mp3Bytes;
+            byte[]? mp3Bytes;
             try
             {
                 mp3Bytes = await download.ConfigureAwait(false);

@@ -7,7 +7,7 @@ namespace QuateBex.App.Overlay
     /// <summary>
     /// As a record, shapes compare by value, including LabelChipText.
     /// </summary>
-    internal abstract record OverlayShape(string LabelChipText)
+    internal abstract record OverlayShape(string? LabelChipText)
     {
         public abstract (double X, double Y) AnchorScreenPoint { get; }
         public abstract (double Left, double Top, double Right, double Bottom) ScreenBounds { get; }

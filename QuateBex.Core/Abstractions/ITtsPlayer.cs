@@ -5,7 +5,7 @@ public interface ITtsPlayer
     bool IsPlaying { get; }
 
     Task PlayChunksAsync(
-        IReadOnlyList<Task<byte[]>> chunkDownloads,
+        IReadOnlyList<Task<byte[]?>> chunkDownloads,
         long playbackGeneration,
         CancellationToken cancellationToken);
 

@@ -279,7 +279,7 @@ public sealed partial class TurnOrchestrator
             }
 
             // Synthesize all segments concurrently — sequential awaits would add dead air between sentences.
-            List<Task<byte[]>> synthesisTasks = textChunks
+            List<Task<byte[]?>> synthesisTasks = textChunks
                 .Select(chunkText => _turnClient.SynthesizeSpeechAsync(new TtsRequest { Text = chunkText }, cancellationToken))
                 .ToList();
             await _ttsPlayer.PlayChunksAsync(synthesisTasks, _playbackPolicy.CurrentGeneration, cancellationToken);

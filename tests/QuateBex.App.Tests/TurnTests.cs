@@ -20,8 +20,8 @@ public class TurnTests
 
         Assert.Equal(["Click Save."], turn.Said);
         Assert.Equal(["thinking", "speaking", "idle"], turn.Statuses);
-        byte[] audio = Assert.Single(Assert.Single(turn.Desktop.SpokenLines));
-        Assert.True(audio.Length > 0 && audio[0] == 0xFF);
+        byte[]? audio = Assert.Single(Assert.Single(turn.Desktop.SpokenLines));
+        Assert.True(audio is { Length: > 0 } && audio[0] == 0xFF);
         var cue = Assert.Single(turn.Desktop.PresentedCues);
         OverlayFrame frame = Assert.Single(OverlayShapeBuilder.BuildFrames(cue.Response, cue.Candidates, cue.Screen));
         Assert.Equal(new OverlayBoxShape(1100, 300, 80, 40, "Save"), Assert.Single(frame.Shapes));

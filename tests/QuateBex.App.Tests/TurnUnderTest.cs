@@ -35,7 +35,7 @@ internal sealed class FakeDesktop : IScreenCapturer, ICandidateSource, ITtsPlaye
     public int HiResCaptureCount { get; private set; }
     public int StopCount { get; private set; }
     public int ClearCount { get; private set; }
-    public List<byte[][]> SpokenLines { get; } = new();
+    public List<byte[]?[]> SpokenLines { get; } = new();
     public List<(TurnResponse Response, IReadOnlyList<PointCandidate> Candidates, CapturedScreen Screen)> PresentedCues { get; } = new();
 
     public bool IsPlaying => false;
@@ -56,7 +56,7 @@ internal sealed class FakeDesktop : IScreenCapturer, ICandidateSource, ITtsPlaye
             new ControlNode("Bold", "CheckBox", 1300, 300, 40, 40, true, null),
         ]);
 
-    public async Task PlayChunksAsync(IReadOnlyList<Task<byte[]>> chunkDownloads, long playbackGeneration, CancellationToken cancellationToken) =>
+    public async Task PlayChunksAsync(IReadOnlyList<Task<byte[]?>> chunkDownloads, long playbackGeneration, CancellationToken cancellationToken) =>
         SpokenLines.Add(await Task.WhenAll(chunkDownloads));
 
     public void Stop() => StopCount++;
