@@ -108,9 +108,8 @@ internal static class OverlayShapeBuilder
             GestureDragMinTravelFraction,
             GestureDragMaxTravelFraction);
 
-        // These values are the whole drag offset, not a unit vector. "up" is negative because
-        // screen Y grows downward.
-        var (unitX, unitY) = (response.Cue?.Direction?.Trim().ToLowerInvariant()) switch
+        // "up" is negative because screen Y grows downward.
+        var (offsetX, offsetY) = response.Cue?.Direction?.Trim().ToLowerInvariant() switch
         {
             "up" => (0.0, -travelFraction * capturedScreen.CaptureRectHeight),
             "down" => (0.0, travelFraction * capturedScreen.CaptureRectHeight),
@@ -120,10 +119,10 @@ internal static class OverlayShapeBuilder
         };
 
         // An unknown or missing direction produces no shape instead of a zero-length arrow.
-        if (unitX == 0.0 && unitY == 0.0) return null;
+        if (offsetX == 0.0 && offsetY == 0.0) return null;
 
         var chipText = FirstNonEmpty(response.Cue?.Label, candidate.Label);
-        return new OverlayDragShape(originX, originY, originX + unitX, originY + unitY, chipText);
+        return new OverlayDragShape(originX, originY, originX + offsetX, originY + offsetY, chipText);
     }
 
     /// Sequence plan -> one overlay frame per step that located something, each held for its delay_after then handed to the next.
