@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 using QuateBex.Core.Protocol;
 
@@ -7,7 +6,7 @@ namespace QuateBex.Core.Turn;
 
 /// <summary>
 /// Client-carried short-term task memory (<c>goal</c>, optional <c>note</c>/<c>look</c>/<c>moves</c>/<c>doneWhen</c>, done) mirrored onto
-/// <c>state.memory</c> (<see cref="TurnRequest.State"/>) so every model call sees what the tutor was already oriented by.
+/// <c>memory_hypothesis</c> (<see cref="TurnRequest.MemoryHypothesis"/>) so every model call sees what the tutor was already oriented by.
 /// </summary>
 public sealed class GoalMemoryState
 {
@@ -47,7 +46,7 @@ public sealed class GoalMemoryState
                     ApplyProvidedFieldsLocked(memoryOp);
                     // The checkpoint guards a completion scored against the goal it was observed under; once the task itself changes
                     // that snapshot is dead, but a same-goal 'set' (a goal edit) keeps the already-earned ticks.
-                    if (goalChanged && (memoryOp.DoneThrough is null))
+                    if (goalChanged && memoryOp.DoneThrough is null)
                     {
                         _doneThrough = null;
                     }
@@ -96,19 +95,7 @@ public sealed class GoalMemoryState
 
         if (memoryOp.Moves is not null)
         {
-            IReadOnlyList<string> source = memoryOp.Moves;
-            int moveCount = source.Count;
-            var moves = new List<string>(moveCount);
-            CollectionsMarshal.SetCount(moves, moveCount);
-            Span<string> destination = CollectionsMarshal.AsSpan(moves);
-            int i = 0;
-            foreach (string value in source)
-            {
-                destination[i] = value;
-                i++;
-            }
-
-            _moves = moves;
+            _moves = new List<string>(memoryOp.Moves);
         }
 
         if (memoryOp.DoneThrough is not null)
