@@ -10,9 +10,8 @@ using System.Collections.Generic;
 namespace QuateBex.Core.Turn;
 
 /// <summary>
-/// Процессная идентичность сессии (спека api-session-identity): на процесс
-/// генерируется session_id, на каждое действие — turn_id. Ротируется после
-/// 30 минут без закрытой платной интерактивной сессии.
+/// The process's session identity: one session_id for the process and a new turn_id for each
+/// user action. The session_id rotates after 30 idle minutes.
 /// </summary>
 public sealed class SessionIdentity
 {
@@ -23,14 +22,14 @@ public sealed class SessionIdentity
 
     private string _sessionId;
     private string? _currentTurnId;
-    private DateTimeOffset _lastPaidInteractionAt;
+    private DateTimeOffset _lastActivityAt;
 
     public SessionIdentity(string appInstallId, string appVersion, TimeProvider? timeProvider = null)
     {
         _timeProvider = timeProvider ?? TimeProvider.System;
         _sessionId = Guid.NewGuid().ToString("D").ToLowerInvariant();
         // MinValue means no activity yet, so the first call never rotates a fresh session.
-        _lastPaidInteractionAt = DateTimeOffset.MinValue;
+        _lastActivityAt = DateTimeOffset.MinValue;
         AppInstallId = appInstallId;
         AppVersion = appVersion;
     }
@@ -38,14 +37,14 @@ public sealed class SessionIdentity
     public string AppInstallId { get; }
     public string AppVersion { get; }
 
-    /// <summary>Новое пользовательское действие → новый turn_id.</summary>
+    /// <summary>A new user action gets a new turn_id.</summary>
     public string BeginTurn()
     {
         lock (_lock)
         {
             RotateSessionIfIdleLocked();
             _currentTurnId = Guid.NewGuid().ToString("D").ToLowerInvariant();
-            _lastPaidInteractionAt = _timeProvider.GetUtcNow();
+            _lastActivityAt = _timeProvider.GetUtcNow();
             return _currentTurnId;
         }
     }
@@ -56,7 +55,7 @@ public sealed class SessionIdentity
         {
             RotateSessionIfIdleLocked();
             // Building headers counts as activity, so each request keeps the session alive.
-            _lastPaidInteractionAt = _timeProvider.GetUtcNow();
+            _lastActivityAt = _timeProvider.GetUtcNow();
             var headers = new Dictionary<string, string>
             {
                 ["X-QuateBex-Session-Id"] = _sessionId,
@@ -71,7 +70,7 @@ public sealed class SessionIdentity
 
             if (!string.IsNullOrEmpty(traceId))
             {
-                headers["X-QuateBex-Trace-Id"] = traceId!;
+                headers["X-QuateBex-Trace-Id"] = traceId;
             }
 
             return headers;
@@ -89,14 +88,14 @@ public sealed class SessionIdentity
         var now = _timeProvider.GetUtcNow();
         // The comparison is strict. With last activity at 10:00, a call at 10:30 keeps the
         // session, while a call at 10:31 rotates it.
-        if (_lastPaidInteractionAt != DateTimeOffset.MinValue &&
-            now - _lastPaidInteractionAt > IdleRotationInterval)
+        if (_lastActivityAt != DateTimeOffset.MinValue &&
+            now - _lastActivityAt > IdleRotationInterval)
         {
             _sessionId = Guid.NewGuid().ToString("D").ToLowerInvariant();
             // Clearing the turn keeps an old turn ID from being sent with the new session.
             _currentTurnId = null;
             // The new session has no activity yet, so reading it again keeps it.
-            _lastPaidInteractionAt = DateTimeOffset.MinValue;
+            _lastActivityAt = DateTimeOffset.MinValue;
         }
     }
 }
