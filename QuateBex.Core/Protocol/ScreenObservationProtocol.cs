@@ -2,7 +2,7 @@ using System.Text.Json.Serialization;
 
 namespace QuateBex.Core.Protocol;
 
-// /screen-observation. A silent vision-only pass over the latest screenshot that
+// /resolve-observe-screen. A silent vision-only pass over the latest screenshot that
 // answers "what is the screen and what is its visible state".
 public sealed class ScreenObservationRequest
 {

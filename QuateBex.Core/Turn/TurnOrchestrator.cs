@@ -7,7 +7,7 @@ using QuateBex.Core.Tts;
 namespace QuateBex.Core.Turn;
 
 /// <summary>
-/// Drives one voice-to-overlay turn: capture → /v1/turn → speak → paint the cue.
+/// Drives one voice-to-overlay turn: capture → /resolve-turn → speak → paint the cue.
 ///
 /// Two invariants the whole feature depends on:
 ///   1. Speech starts before cue rendering finishes, so the voice never waits on overlay paint.
@@ -128,7 +128,7 @@ public sealed partial class TurnOrchestrator
             previousObserveSnapshot = _previousTurnObserveText;
         }
 
-        // Candidates and observation are independent of each other and of the primary /v1/turn
+        // Candidates and observation are independent of each other and of the primary /resolve-turn
         // model call, so they run concurrently instead of one after the other.
         // The user-facing turn never fails because of either path.
         Task<CandidateLayerResult> candidateLayerTask = BuildCandidateLayerAsync(
@@ -151,15 +151,15 @@ public sealed partial class TurnOrchestrator
 
         // Staged-grounding path: turn 1 came back research_handoff. Speak the handoff line
         // immediately (fail-open, exactly like the normal say path), then ONE forced-grounding
-        // /v1/turn. The handoff speech overlaps the grounded resolution.
+        // /resolve-turn. The handoff speech overlaps the grounded resolution.
         if (response.ResearchHandoff is not null)
         {
             Task handoffSpeechTask = Task.CompletedTask;
-            string? handoffLandmarkText = response.ResearchHandoff.Say;
-            if (!string.IsNullOrWhiteSpace(handoffLandmarkText))
+            string? handoffSayText = response.ResearchHandoff.Say;
+            if (!string.IsNullOrWhiteSpace(handoffSayText))
             {
-                AssistantSaid?.Invoke(StripSpeechTagsForDisplay(handoffLandmarkText));
-                handoffSpeechTask = SpeakLineFailOpenAsync(handoffLandmarkText, cancellationToken);
+                AssistantSaid?.Invoke(StripSpeechTagsForDisplay(handoffSayText));
+                handoffSpeechTask = SpeakLineFailOpenAsync(handoffSayText, cancellationToken);
             }
 
             StatusChanged?.Invoke("researching");
@@ -323,7 +323,6 @@ public sealed partial class TurnOrchestrator
         _ => $"The QuateBex server had a problem with that request (HTTP {httpStatusCode}) — please try again.",
     };
 
-
     public static string StripSpeechTagsForDisplay(string sayText)
     {
         if (string.IsNullOrEmpty(sayText))
@@ -356,7 +355,7 @@ public sealed partial class TurnOrchestrator
     /// Builds the candidate layer for one turn. Every failure mode returns an empty result —
     /// placement gracefully degrades when the prepass has no credits or times out.
     ///
-    /// The prepass output also selects the skills sent to /v1/turn as SelectedSkillIds.
+    /// The prepass output also selects the skills sent to /resolve-turn as SelectedSkillIds.
     /// </summary>
     private async Task<CandidateLayerResult> BuildCandidateLayerAsync(
         string userMessage,
@@ -412,7 +411,7 @@ public sealed partial class TurnOrchestrator
                 retrievalSkillIds,
                 prepass?.ConversationStuck);
         }
-#pragma warning disable CA1031 // fail-open: a candidate-layer fault must never block /v1/turn/observe.
+#pragma warning disable CA1031 // fail-open: a candidate-layer fault must never block /resolve-turn.
         catch
         {
             return CandidateLayerResult.Empty;
@@ -421,7 +420,7 @@ public sealed partial class TurnOrchestrator
     }
 
     /// <summary>
-    /// The verbatim "What you see" passage from /v1/observe. Observe failure or any error downgrades
+    /// The verbatim "What you see" passage from /resolve-observe-screen. Observe failure or any error downgrades
     /// to null so the plain turn still resolves.
     /// </summary>
     private async Task<string?> FetchScreenObservationAsync(
