@@ -31,8 +31,6 @@ public sealed class GdiScreenCapturer : IScreenCapturer
     /// </summary>
     private const int MinimumResolveWindowEdgeInPixels = 200;
 
-    private const int JpegQuality = 82;
-
     public Task<CapturedScreen> CaptureTurnScreenshotAsync(CancellationToken cancellationToken)
     {
         return Task.Run(
@@ -68,7 +66,7 @@ public sealed class GdiScreenCapturer : IScreenCapturer
             captureRectangle.Width,
             captureRectangle.Height,
             maxLongEdgeInPixels,
-            JpegQuality);
+            ScreenshotScaler.DefaultJpegQuality);
 
         return new CapturedScreen(
             jpegBytes,

@@ -3,6 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using H.NotifyIcon;
+using QuateBex.App.Diagnostics;
 
 namespace QuateBex.App.Panel;
 
@@ -36,16 +37,16 @@ public sealed class TrayIconController : IDisposable
         _taskbarIcon.TrayLeftMouseUp += (_, _) =>
         {
             try { openPanelAction(); }
-            catch (Exception ex) { QuateBex.App.Diagnostics.Logger.LogException("TrayIconController left-click", ex); }
+            catch (Exception ex) { Logger.LogException("TrayIconController left-click", ex); }
         };
 
         // Create the tray icon immediately rather than waiting for it to be created lazily.
         try
         {
             _taskbarIcon.ForceCreate(false);
-            QuateBex.App.Diagnostics.Logger.Log("TrayIconController: tray icon created (ForceCreate ok)");
+            Logger.Log("TrayIconController: tray icon created (ForceCreate ok)");
         }
-        catch (Exception ex) { QuateBex.App.Diagnostics.Logger.LogException("TrayIconController.ForceCreate", ex); }
+        catch (Exception ex) { Logger.LogException("TrayIconController.ForceCreate", ex); }
     }
 
     private static MenuItem CreateMenuItem(string headerText, Action clickAction)
@@ -54,7 +55,7 @@ public sealed class TrayIconController : IDisposable
         item.Click += (_, _) =>
         {
             try { clickAction(); }
-            catch (Exception ex) { QuateBex.App.Diagnostics.Logger.LogException($"TrayIconController menu '{headerText}'", ex); }
+            catch (Exception ex) { Logger.LogException($"TrayIconController menu '{headerText}'", ex); }
         };
         return item;
     }
@@ -91,6 +92,6 @@ public sealed class TrayIconController : IDisposable
     public void Dispose()
     {
         try { _taskbarIcon.Dispose(); }
-        catch (Exception ex) { QuateBex.App.Diagnostics.Logger.LogException("TrayIconController.Dispose", ex); }
+        catch (Exception ex) { Logger.LogException("TrayIconController.Dispose", ex); }
     }
 }

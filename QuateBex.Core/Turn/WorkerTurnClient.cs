@@ -1,8 +1,6 @@
 using System.Net.Http.Headers;
 using System.Text;
-using System.Text.Encodings.Web;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;
 using QuateBex.Core.Abstractions;
 using QuateBex.Core.Protocol;
@@ -87,7 +85,7 @@ public sealed class WorkerTurnClient : ITurnClient
     /// extent, and returns the visual fallback result. Fail-open (null).
     /// </summary>
     public async Task<VisualFallbackResult?> CompleteDeferredVisualFallbackAsync(
-        System.Text.Json.JsonElement deferredRequest,
+        JsonElement deferredRequest,
         CapturedScreen hiResScreenshot,
         CancellationToken cancellationToken)
     {
