@@ -54,10 +54,9 @@ internal static class OverlayShapeBuilder
                 var fallbackLabel = FirstNonEmpty(locatedGeometry.Label, response.Cue?.Label, response.Cue?.Target);
                 return SingleFrame(ShapeFromLocatedGeometry(locatedGeometry, capturedScreen, fallbackLabel));
             case "sequence":
-                var sequenceCue = response.ResolvedCue;
                 // A null resolved cue or null step list gives an empty result through
                 // BuildSequenceFrames.
-                return BuildSequenceFrames(sequenceCue?.SequenceSteps, capturedScreen);
+                return BuildSequenceFrames(response.ResolvedCue?.SequenceSteps, capturedScreen);
             default:
                 return Array.Empty<OverlayFrame>();
         }

@@ -138,7 +138,7 @@ public partial class PanelWindow : Window {
 
     // ── Event handlers ──────────────────────────────────────────────
 
-    private void OnComposerKeyDown(object sender, System.Windows.Input.KeyEventArgs keyEventArgs) {
+    private void OnComposerKeyDown(object sender, KeyEventArgs keyEventArgs) {
         if (keyEventArgs.Key == Key.Enter) {
             keyEventArgs.Handled = true;
             SubmitComposerText();
